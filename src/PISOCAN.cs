@@ -37,7 +37,7 @@ namespace PISOCAN_Net
 
         #endregion
 
-        #region Baurutae
+        #region Baud Rate
 
         [Flags]
         public enum BaudRate : byte
