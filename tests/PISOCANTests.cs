@@ -36,7 +36,7 @@ public class PISOCANTests : IDisposable
         return CAN_SendWithoutStruct(0, 1, mode, id, rtr, 3, new Byte[] { 1, 2, 3 });
     }
 
-    static UInt64[] Receive(ushort error, Byte[] data = null)
+    static UInt64[] Receive(Byte[] data = null, ushort error = _CAN_NoError)
     {
         Byte mode, rtr, dlen;
         UInt32 id, high, low;
@@ -97,10 +97,10 @@ public class PISOCANTests : IDisposable
         Ok(Send(0x12345678, 1));
         Ok(Send(0x1A3, 0, 1));
         Byte[] data = new Byte[8];
-        Assert.Equal(new UInt64[] { 0x12345678, 1, 0, 3 }, Receive(0, data)[..4]);
+        Assert.Equal(new UInt64[] { 0x12345678, 1, 0, 3 }, Receive(data)[..4]);
         Assert.Equal(new Byte[] { 1, 2, 3, 0, 0, 0, 0, 0 }, data);
         data = new Byte[8];
-        Assert.Equal(new UInt64[] { 0x1A3, 0, 1 }, Receive(0, data)[..3]);
+        Assert.Equal(new UInt64[] { 0x1A3, 0, 1 }, Receive(data)[..3]);
         Assert.Equal(new Byte[8], data);
     }
 
@@ -109,13 +109,13 @@ public class PISOCANTests : IDisposable
     {
         Open();
         Byte status;
-        Receive(_CAN_SoftBufferIsEmpty);
+        Receive(null, _CAN_SoftBufferIsEmpty);
         for (UInt32 i = 0; i < 20; i++)
             Ok(Send(i));
         Ok(CAN_Status(0, 2, out status));
         Assert.Equal(0x0F, status);
         Ok(CAN_ClearDataOverrun(0, 2));
-        Assert.Equal(0ul, Receive(0)[0]);
+        Assert.Equal(0ul, Receive()[0]);
         Ok(CAN_ClearSoftBuffer(0, 2));
         Assert.Equal(0, CAN_RxMsgCount(0, 2));
         Ok(CAN_Status(0, 2, out status));
@@ -156,8 +156,8 @@ public class PISOCANTests : IDisposable
         Ok(Send(1));
         Thread.Sleep(200);
         Ok(Send(2));
-        UInt64 first = Receive(0)[4];
-        double seconds = (Receive(0)[4] - first) / (double)CAN_GetSystemFreq();
+        UInt64 first = Receive()[4];
+        double seconds = (Receive()[4] - first) / (double)CAN_GetSystemFreq();
         Assert.InRange(seconds, 0.19, 1.0);
     }
 }
